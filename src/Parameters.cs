@@ -76,8 +76,8 @@ namespace TblCopy
             {
                 // Every switch is the first two characters, matched without regard to case, and
                 // its value is the rest of the argument. An argument shorter than two characters
-                // makes Substring throw here instead of returning null.
-                switch (argument.Substring(0, 2).ToUpperInvariant())
+                // is an unknown switch.
+                switch (argument.Length < 2 ? argument : argument.Substring(0, 2).ToUpperInvariant())
                 {
                     // Source connection string
                     case "/S":
@@ -141,10 +141,10 @@ namespace TblCopy
                             // The name is lower-cased before the suffix test, so ".TXT" is matched
                             // as well.
                             parameters.LogFile = argument.Substring(2).Trim().ToLowerInvariant();
-                            // Three characters are removed, leaving the dot: "run.txt" becomes
-                            // "run." and Program then builds "run..txt" and "run..sql".
+                            // The suffix and its dot are removed: "run.txt" becomes "run" and
+                            // Program then builds "run.txt" and "run.sql".
                             if (parameters.LogFile.EndsWith(".txt") || parameters.LogFile.EndsWith(".sql"))
-                                parameters.LogFile = parameters.LogFile.Substring(0, parameters.LogFile.Length - 3);
+                                parameters.LogFile = parameters.LogFile.Substring(0, parameters.LogFile.Length - 4);
                         }
                         else
                         {

@@ -13,6 +13,7 @@ using TblCopy.DataTransfer;
 using TblCopy.Filter;
 using TblCopy.License;
 using TblCopy.Metadata;
+using TypeFilter = TblCopy.Filter.TypeFilter;
 
 namespace TblCopy
 {
@@ -44,9 +45,9 @@ namespace TblCopy
             // run.
             if (param.AuthorizeDatabase != null && param.AuthorizeDatabase.Length > 0)
             {
-                if (File.Exists("license\\tblcopy_private.xml"))
+                if (File.Exists("license/tblcopy_private.xml"))
                 {
-                    LicenseManager.GenerateLicenseFile("license\\tblcopy_private.xml", new[] { param.AuthorizeDatabase });
+                    LicenseManager.GenerateLicenseFile("license/tblcopy_private.xml", new[] { param.AuthorizeDatabase });
                 }
                 else
                 {

@@ -1,4 +1,4 @@
-using Harmony;
+using HarmonyLib;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,7 @@ using TblCopy.Data.Transfer;
 using TblCopy.Filter;
 using TblCopy.Metadata;
 using TblCopy.Providers;
+using Index = Microsoft.SqlServer.Management.Smo.Index;
 
 namespace TblCopy.DataTransfer
 {
@@ -52,7 +53,7 @@ namespace TblCopy.DataTransfer
 		{
 			// The patch is installed on every parameterless construction. A second DatabaseCopier
 			// would patch the same method again.
-			var harmony = HarmonyInstance.Create("com.example.tblcopy.orderby");
+			var harmony = new Harmony("com.example.tblcopy.orderby");
 
 			var original = typeof(SqlBulkCopy).GetMethod("AnalyzeTargetAndCreateUpdateBulkCommand", BindingFlags.Instance | BindingFlags.NonPublic);
 			var postfix = typeof(DatabaseCopier).GetMethod("AnalyzeTargetAndCreateUpdateBulkCommandPost");
@@ -102,6 +103,7 @@ namespace TblCopy.DataTransfer
 			this.RegularBatchCount = 100 * 1000;
 			this.BLOBBatchCount = 1000;
 			this.ProvideRecordCount = true;
+			this.LoadSchemaMapping();
 		}
 
 		public void CopyDatabase(IFilter filterClause)
@@ -160,7 +162,7 @@ namespace TblCopy.DataTransfer
 		/// </summary>
 		private static Database GetDatabaseInstance(string connStrServerDB)
 		{
-			var connectionString = new SqlConnection(connStrServerDB);
+			var connectionString = new Microsoft.Data.SqlClient.SqlConnection(connStrServerDB);
 			string databaseName = connectionString.Database;
 			var serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection(connectionString);
 			var server = new Server(serverConnection);

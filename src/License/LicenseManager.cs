@@ -141,7 +141,7 @@ namespace TblCopy.License
 
             cspParams.ProviderType = 1; //PROV_RSA_FULL;
 
-            RSACryptoServiceProvider RSAKey = new RSACryptoServiceProvider(keyLength, cspParams);
+            RSACryptoServiceProvider RSAKey = new RSACryptoServiceProvider(keyLength);
 
 
             //get my keys from the key files

@@ -10,6 +10,7 @@ using System.Text;
 using SqlScripter.BusinessLogic;
 using System.Linq;
 using System;
+using Index = Microsoft.SqlServer.Management.Smo.Index;
 
 namespace TblCopy.Metadata
 {
@@ -97,7 +98,7 @@ namespace TblCopy.Metadata
         {
             if (scripter == null)
             {
-                var connection = new SqlConnection(sourceConnection);
+                var connection = new Microsoft.Data.SqlClient.SqlConnection(sourceConnection);
                 connection.Open();
                 var srv = new Server(new ServerConnection(connection));
                 srv.SetDefaultInitFields(true);
@@ -216,7 +217,8 @@ namespace TblCopy.Metadata
                     str.AppendLine("IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[" + table.Schema.Replace("'", "''") + "].[" + table.Name.Replace("'", "''") + "]') AND type in (N'U'))");
                 }
                 str.AppendLine("DROP TABLE [" + table.Schema + "].[" + table.Name + "]");
-                str.AppendLine("GO");
+                // ExecuteSql splits batches on exactly "GO\r\n", whatever the platform's newline.
+                str.Append("GO\r\n");
             }
             str.AppendLine("CREATE TABLE [" + table.Schema + "].[" + table.Name + "](");
             bool first = true;

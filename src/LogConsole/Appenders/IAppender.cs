@@ -1,0 +1,7 @@
+namespace LogConsole.Appenders
+{
+	public interface IAppender
+	{
+		void Append(string line, logger.LogLevel level);
+	}
+}

@@ -1,0 +1,8 @@
+namespace TblCopy.Providers
+{
+	public enum ProviderType
+	{
+		SqlServer,
+		Oracle
+	}
+}
