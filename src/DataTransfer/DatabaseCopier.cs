@@ -527,6 +527,10 @@ namespace TblCopy.DataTransfer
 
 			Logger.WriteLine("-- Filter Generation Completed");
 
+			// The target's indexes as they stand before any table of this run is created, so the
+			// workers' post-copy step sees every table created now as new, whichever finishes first.
+			MetadataProvider.LoadIndexMetadata(this.TargetConnectionString);
+
 			this.ProcessQueue(processQueue, filterClause);
 
 			// Foreign keys are added only after every table is filled, so referenced tables exist
@@ -735,7 +739,8 @@ namespace TblCopy.DataTransfer
 				{
 					try
 					{
-						var targetTableMetasDict = MetadataProvider.LoadTableMetadata(TargetConnectionString);
+						// Reloaded, so a table this run has just created is found.
+						var targetTableMetasDict = MetadataProvider.ReLoadTableMetadata(TargetConnectionString);
 						var targetIndexMetasDict = MetadataProvider.LoadIndexMetadata(TargetConnectionString);
 						// This dictionary is loaded from the target connection, not the source.
 						var sourceIndexMetasDict = MetadataProvider.LoadIndexMetadata(TargetConnectionString);

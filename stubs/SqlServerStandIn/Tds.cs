@@ -158,7 +158,8 @@ namespace SqlServerStandIn
                 case "float": case "real": w.Write((byte)0x6D); w.Write((byte)t.MaxLength); break;
                 case "datetime": w.Write((byte)0x6F); w.Write((byte)8); break;
                 case "decimal": case "numeric":
-                    w.Write((byte)(t.Name == "decimal" ? 0x6A : 0x6C)); w.Write((byte)t.DecimalBytes); w.Write(t.Precision); w.Write(t.Scale); break;
+                    // SQL Server announces 17 bytes for every decimal; SqlClient's bulk copy writes that many.
+                    w.Write((byte)(t.Name == "decimal" ? 0x6A : 0x6C)); w.Write((byte)17); w.Write(t.Precision); w.Write(t.Scale); break;
                 default:
                     byte code = t.Name switch { "char" => 0xAF, "varchar" => 0xA7, "nchar" => 0xEF, "nvarchar" => 0xE7, "binary" => 0xAD, _ => 0xA5 };
                     w.Write(code);

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace TblCopy.Tests
 {
+    [Collection("Copier")]
     public class MetadataTests
     {
         [Fact]
