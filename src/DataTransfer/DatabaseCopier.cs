@@ -646,9 +646,9 @@ namespace TblCopy.DataTransfer
 					{
 						var targetMetasDict = MetadataProvider.LoadTableMetadata(TargetConnectionString);
 
-						// A table that already exists on the target is not recreated. It only gets
-						// a clustered index if it has none.
-						if (!targetMetasDict.TryGetValue(qualifiedTableName, out var existingMeta))
+						// A table that already exists on the target is recreated only when the filter
+						// drops it. Otherwise it only gets a clustered index if it has none.
+						if (tableFilter.DropTable || !targetMetasDict.TryGetValue(qualifiedTableName, out var existingMeta))
 						{
 							this.ExecuteTable(metadata, filterClause, tableFilter);
 							DatabaseCopier.DisplayProgressUpdate(metadata, "Table", "Created");
@@ -1243,7 +1243,7 @@ namespace TblCopy.DataTransfer
 			// Apply schema mapping
 			if (this.schemaMapping != null)
 			{
-				var schemaMapRow = this.schemaMapping.Select("Original = '" + tbl.SourceSchemaName + "'");
+				var schemaMapRow = this.schemaMapping.Select("Original = '" + MetadataProvider.RemoveQuote(tbl.SourceSchemaName) + "'");
 				if (schemaMapRow.Length > 0)
 				{
 					// The mapped schema name is wrapped in brackets without escaping ']'.

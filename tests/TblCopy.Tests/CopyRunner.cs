@@ -17,7 +17,7 @@ namespace TblCopy.Tests
     internal static class CopyRunner
     {
         /// <summary>Made once with the parameterless constructor, so the ORDER postfix is patched in once.</summary>
-        private static readonly DatabaseCopier dbCopier = new DatabaseCopier();
+        private static readonly DatabaseCopier patched = new DatabaseCopier();
 
         private static readonly object consoleLock = new object();
 
@@ -49,11 +49,13 @@ namespace TblCopy.Tests
         private static void Copy(Parameters param)
         {
             Assert.True(param.Validate());
+            // Made in the run's folder, as Main makes it, so it reads that folder's SchemaMapping.xml.
+            GC.KeepAlive(patched);
+            var dbCopier = new DatabaseCopier(true);
             if (param.LogFile != null)
             {
-                // The console logger reads LogFile once, when it starts: start it again for this run.
-                Logger.LogFile = param.LogFile + ".txt";
-                typeof(Logger).Assembly.GetType("TblCopy.ConsoleLogger").TypeInitializer.Invoke(null, null);
+                // The console logger has started already in this process: add the file it adds when /L is given.
+                LogConsole.logger.RegisterAppender(new LogConsole.Appenders.FileAppender(Path.GetFullPath(param.LogFile + ".txt")));
                 DatabaseCopier.LogTargetCalls = param.LogFile + ".sql";
             }
             dbCopier.NumberOfThreads = 5;
@@ -96,12 +98,12 @@ namespace TblCopy.Tests
             var arguments = new object[] { param, null };
             var steps = (IEnumerable<MigrationStep>)ProgramStep("GetMigrationStepsFromConfiguration").Invoke(null, arguments);
             var setting = (ConfigurationSetting)arguments[1];
-            if (steps.Count() == 0)
+            if (steps != null && steps.Count() == 0)
             {
                 Logger.LogError("Could not find the step in the configuration: " + param.ExecutionStep
                     + "  (" + string.Join(", ", setting.Configuration.Select(t => t.Name)) + ")");
             }
-            foreach (MigrationStep step in steps)
+            foreach (MigrationStep step in steps ?? new MigrationStep[0])
             {
                 ProgramStep("BuildFilterFromStep").Invoke(null, new object[] { param, step, setting });
                 dbCopier.NumberOfThreads = step.ThreadCount;
