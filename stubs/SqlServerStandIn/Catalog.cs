@@ -103,13 +103,6 @@ namespace SqlServerStandIn
 
         public int DecimalBytes => Precision <= 9 ? 5 : Precision <= 19 ? 9 : Precision <= 28 ? 13 : 17;
 
-        public override string ToString()
-        {
-            if (IsDecimal) return Name + "(" + Precision + "," + Scale + ")";
-            if (IsText || IsBinary) return Name + "(" + (IsMax ? "max" : Length.ToString(CultureInfo.InvariantCulture)) + ")";
-            return Name;
-        }
-
         /// <summary>Converts a value to this type, as an assignment to a column does.</summary>
         public object Coerce(object value)
         {

@@ -129,8 +129,6 @@ namespace SqlServerStandIn
 
         public void ReturnStatus() { w.Write((byte)0x79); w.Write(0); }
 
-        public void Raw(byte[] bytes) => w.Write(bytes);
-
         public void Results(ResultSet set)
         {
             w.Write((byte)0x81);
