@@ -647,7 +647,7 @@ namespace TblCopy.DataTransfer
 						var targetMetasDict = MetadataProvider.LoadTableMetadata(TargetConnectionString);
 
 						// A table that already exists on the target is recreated only when the filter
-						// drops it. Otherwise it only gets a clustered index if it has none.
+						// drops it. Otherwise it only gets a clustered index if it has none (a heap has no index at all).
 						if (tableFilter.DropTable || !targetMetasDict.TryGetValue(qualifiedTableName, out var existingMeta))
 						{
 							this.ExecuteTable(metadata, filterClause, tableFilter);
@@ -657,10 +657,10 @@ namespace TblCopy.DataTransfer
 						}
 						else // Clustered indexes are important especially in performance
 						{
-							if (MetadataProvider.LoadIndexMetadata(TargetConnectionString).TryGetValue(existingMeta.Id, out var idxMeta))
+							if (!MetadataProvider.LoadIndexMetadata(TargetConnectionString).TryGetValue(existingMeta.Id, out var idxMeta)
+								|| !idxMeta.Any(t => t.IsClustered))
 							{
-								if (!idxMeta.Any(t => t.IsClustered))
-									CreateClusteredIndexes(metadata, filterClause);
+								CreateClusteredIndexes(metadata, filterClause);
 							}
 						}
 					}

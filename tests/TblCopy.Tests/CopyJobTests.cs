@@ -88,6 +88,23 @@ INSERT INTO [sales].[Order] ([CustomerId], [Quantity], [Notes]) VALUES (7, 9, 'o
         }
 
         [Fact]
+        public void ExistingHeapTableGetsTheSourceClusteredIndex()
+        {
+            using var standIn = new StandIn(StandIn.Example("source.sql"), @"USE [SalesTarget]
+GO
+CREATE TABLE [dbo].[Customer]([CustomerId] [int] IDENTITY(1, 1) NOT NULL, [Name] [nvarchar](100) NOT NULL, [Email] [varchar](200) NULL, [Created] [datetime] NOT NULL)
+");
+            string target = standIn.ConnectionString("SalesTarget");
+
+            string output = CopyRunner.Run(ProgramRunner.NewWorkFolder(), "/S" + standIn.ConnectionString("SalesSource"), "/T" + target, @"/E^dbo\.Customer$", "/C");
+
+            var tables = MetadataProvider.LoadTableMetadata(Fresh(target));
+            Assert.Contains(MetadataProvider.LoadIndexMetadata(Fresh(target))[tables["dbo.Customer"].Id], i => i.IndexName == "PK_Customer" && i.IsClustered);
+            Assert.Equal(3, Rows(target, "SELECT COUNT(*) FROM [dbo].[Customer]")[0][0]);
+            Assert.Contains("Cluster index", output);
+        }
+
+        [Fact]
         public void NoSchemaSwitchCreatesNothingAndFillsExistingTablesWithData()
         {
             using var standIn = new StandIn(StandIn.Example("source.sql"));
