@@ -39,11 +39,10 @@ namespace TblCopy.Metadata
 
 				//it's an Oracle connection, get usable connection info from the key-val string
 				var kvBuilder = new System.Data.SqlClient.SqlConnectionStringBuilder(connectionString);
-				// Keys before "Data Source" are dropped from the string passed to Oracle. The
-				// search is case-sensitive; if it is absent, IndexOf returns -1 and Substring
-				// throws.
-				int dataSourcePos = connectionString.IndexOf("Data Source");
-				connectionString = connectionString.Substring(dataSourcePos);
+				// Keys before "Data Source", in any casing, are dropped from the string passed to
+				// Oracle. Without that key the whole string is passed on.
+				int dataSourcePos = connectionString.IndexOf("Data Source", StringComparison.OrdinalIgnoreCase);
+				connectionString = connectionString.Substring(Math.Max(dataSourcePos, 0));
 
 				fetched = new ConnInfo
 				{

@@ -20,8 +20,8 @@ namespace TblCopy.Metadata
         private static Dictionary<string, T> internalCache = new Dictionary<string, T>();
 
         /// <summary>
-        /// Keys here mark a load in progress; a key is removed only by AddValue, so a caller that
-        /// gets false and never adds a value leaves waiting threads looping forever.
+        /// Keys here mark a load in progress; a key is removed by AddValue, or by CancelLoading when
+        /// the caller that got false fails to load the value.
         /// </summary>
         private static HashSet<string> internalCacheLoading = new HashSet<string>();
 
@@ -99,6 +99,18 @@ namespace TblCopy.Metadata
                 // Does not touch the loading set, so a removed key can be loaded again by the next
                 // caller that misses.
                 internalCache.Remove(connectionString);
+            }
+        }
+
+        /// <summary>
+        /// Ends a load that failed, so the threads waiting for it stop waiting and load it again
+        /// </summary>
+        /// <param name="connectionString">Connection String key</param>
+        public void CancelLoading(string connectionString)
+        {
+            lock (internalCacheLoading)
+            {
+                internalCacheLoading.Remove(connectionString);
             }
         }
 

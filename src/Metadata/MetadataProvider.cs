@@ -48,21 +48,30 @@ namespace TblCopy.Metadata
 				return result;
 			}
 
-			var connInfo = ConnStringParser.GetConnectionInfo(connectionString);
-
-			// Log prefix padded to 40 characters so messages from several connections line up.
-			string id = ("-- [" + connInfo.DataSource + "].[" + connInfo.InitialCatalog + "] ").PadRight(40);
-			Logger.WriteLine(id + "Connecting...");
-
-			// Any provider other than "SqlServer" is read as Oracle, with InitialCatalog used as
-			// the owner filter.
-			if (connInfo.Provider == "SqlServer")
+			try
 			{
-				result = GetMetadataFromSqlServer(connInfo.ProviderConnectionString, id);
+				var connInfo = ConnStringParser.GetConnectionInfo(connectionString);
+
+				// Log prefix padded to 40 characters so messages from several connections line up.
+				string id = ("-- [" + connInfo.DataSource + "].[" + connInfo.InitialCatalog + "] ").PadRight(40);
+				Logger.WriteLine(id + "Connecting...");
+
+				// Any provider other than "SqlServer" is read as Oracle, with InitialCatalog used as
+				// the owner filter.
+				if (connInfo.Provider == "SqlServer")
+				{
+					result = GetMetadataFromSqlServer(connInfo.ProviderConnectionString, id);
+				}
+				else
+				{
+					result = GetMetadataFromOracle(connInfo.ProviderConnectionString, id, connInfo.InitialCatalog);
+				}
 			}
-			else
+			catch
 			{
-				result = GetMetadataFromOracle(connInfo.ProviderConnectionString, id, connInfo.InitialCatalog);
+				// Lets the threads waiting for this load, and the next caller, load again.
+				internalTableCache.CancelLoading(connectionString);
+				throw;
 			}
 
 			// Stored only after a successful load; an exception while reading leaves nothing
@@ -137,10 +146,9 @@ namespace TblCopy.Metadata
 									tableMetadata = new TableMetadata();
 								}
 
-								// Reset to 0 while this row's column already took columnOrder, so
-								// the first column of each new table keeps the previous count;
-								// from the second column on, numbering restarts at 1.
-								columnOrder = 0;
+								// This row's column is the new table's first, so numbering
+								// restarts at 1 with it.
+								columnMd.Order = columnOrder = 1;
 								prevFullTableName = fullTableName;
 							}
 
@@ -166,7 +174,7 @@ namespace TblCopy.Metadata
 								// as int works only on small tables, when above 2GB exception
 								tableMetadata.RowCount = Convert.ToInt64(reader.GetValue(18),CultureInfo.InvariantCulture);
 								// because its 8k (at least on SQL Server 2008), so Converting to bytes
-								tableMetadata.DataSpaceUsed = Convert.ToInt64(reader.GetValue(19),CultureInfo.InvariantCulture) * 8096;
+								tableMetadata.DataSpaceUsed = Convert.ToInt64(reader.GetValue(19),CultureInfo.InvariantCulture) * 8192;
 							}
 
 							if (cnt % 10000 == 0)
@@ -254,7 +262,7 @@ namespace TblCopy.Metadata
 									tableMetadata = new TableMetadata();
 								}
 
-								columnOrder = 0;
+								columnMd.Order = columnOrder = 1;
 								prevFullTableName = fullTableName;
 							}
 
@@ -272,8 +280,8 @@ namespace TblCopy.Metadata
 
 								// as int works only on small tables, when above 2GB exception
 								tableMetadata.RowCount = Convert.ToInt64(reader.GetValue(18), CultureInfo.InvariantCulture);
-								// because its 8k (at least on SQL Server 2008), so Converting to bytes
-								tableMetadata.DataSpaceUsed = Convert.ToInt64(reader.GetValue(19), CultureInfo.InvariantCulture) * 8096;
+								// Oracle blocks are 8k by default, so Converting to bytes
+								tableMetadata.DataSpaceUsed = Convert.ToInt64(reader.GetValue(19), CultureInfo.InvariantCulture) * 8192;
 							}
 
 							if (cnt % 10000 == 0)
@@ -333,65 +341,74 @@ ORDER BY isnull(c.id, o.parent_obj), o.name, c.name";
 				return result;
 			}
 
-			result = new Dictionary<int, List<ConstraintMetadata>>();
-
-			using (var conn = new SqlConnection(connectionString))
+			try
 			{
-				conn.Open();
-				using (var command = conn.CreateCommand())
+				result = new Dictionary<int, List<ConstraintMetadata>>();
+
+				using (var conn = new SqlConnection(connectionString))
 				{
-					command.CommandType = CommandType.Text;
-					command.CommandTimeout = CommandTimeout;
-					command.CommandText = sqlConstraints;
-					int cnt = 0;
-					var connSb = new SqlConnectionStringBuilder(connectionString);
-					string id = ("-- [" + connSb.DataSource + "].[" + connSb.InitialCatalog + "] ").PadRight(40);
-					Logger.WriteLine(id + "Querying server for constraints");
-					var parentId = -1;
-					List<ConstraintMetadata> children = new List<ConstraintMetadata>();
-					using (var reader = command.ExecuteReader())
+					conn.Open();
+					using (var command = conn.CreateCommand())
 					{
-						Logger.WriteLine(id + "Downloading constraints ...");
-						while (reader.Read())
+						command.CommandType = CommandType.Text;
+						command.CommandTimeout = CommandTimeout;
+						command.CommandText = sqlConstraints;
+						int cnt = 0;
+						var connSb = new SqlConnectionStringBuilder(connectionString);
+						string id = ("-- [" + connSb.DataSource + "].[" + connSb.InitialCatalog + "] ").PadRight(40);
+						Logger.WriteLine(id + "Querying server for constraints");
+						var parentId = -1;
+						List<ConstraintMetadata> children = new List<ConstraintMetadata>();
+						using (var reader = command.ExecuteReader())
 						{
-							cnt++;
-							var ifk = new ConstraintMetadata
+							Logger.WriteLine(id + "Downloading constraints ...");
+							while (reader.Read())
 							{
-								ParentId = reader.GetInt32(0),
-								ColumnName = reader.IsDBNull(1) ? null : reader.GetString(1),
-								ConstraintName = reader.GetString(2),
-								ConstraintType = reader.GetString(3),
-								Definition = reader.GetString(4)
-							};
-
-							// Relies on ORDER BY ParentId so all constraints of one object are
-							// consecutive; -1 marks that no group has been started yet, since
-							// object ids from the query are not -1.
-							if (parentId != ifk.ParentId)
-							{
-								if (parentId != -1)
+								cnt++;
+								var ifk = new ConstraintMetadata
 								{
-									result.Add(parentId, children);
-									children = new List<ConstraintMetadata>();
-								}
-								parentId = ifk.ParentId;
-							}
-							children.Add(ifk);
+									ParentId = reader.GetInt32(0),
+									ColumnName = reader.IsDBNull(1) ? null : reader.GetString(1),
+									ConstraintName = reader.GetString(2),
+									ConstraintType = reader.GetString(3),
+									Definition = reader.GetString(4)
+								};
 
-							if (cnt % 10000 == 0)
-							{
-								Logger.WriteLine(id + "Processing {0:n0} constraints...", cnt);
+								// Relies on ORDER BY ParentId so all constraints of one object are
+								// consecutive; -1 marks that no group has been started yet, since
+								// object ids from the query are not -1.
+								if (parentId != ifk.ParentId)
+								{
+									if (parentId != -1)
+									{
+										result.Add(parentId, children);
+										children = new List<ConstraintMetadata>();
+									}
+									parentId = ifk.ParentId;
+								}
+								children.Add(ifk);
+
+								if (cnt % 10000 == 0)
+								{
+									Logger.WriteLine(id + "Processing {0:n0} constraints...", cnt);
+								}
 							}
 						}
+						// Adds the last group, which has no following change of ParentId; with no rows
+						// the result stays empty.
+						if (parentId != -1)
+						{
+							result.Add(parentId, children);
+						}
+						Logger.WriteLine(id + "Processed {0:n0} constraints", cnt);
 					}
-					// Adds the last group, which has no following change of ParentId; with no rows
-					// the result stays empty.
-					if (parentId != -1)
-					{
-						result.Add(parentId, children);
-					}
-					Logger.WriteLine(id + "Processed {0:n0} constraints", cnt);
 				}
+			}
+			catch
+			{
+				// Lets the threads waiting for this load, and the next caller, load again.
+				internalConstraintsCache.CancelLoading(connectionString);
+				throw;
 			}
 
 			internalConstraintsCache.AddValue(connectionString, result);
@@ -453,89 +470,98 @@ Where filter_definition is not null";
 				return result;
 			}
 
-			var connInfo = ConnStringParser.GetConnectionInfo(connectionString);
-			string id = ("-- [" + connInfo.DataSource + "].[" + connInfo.InitialCatalog + "] ").PadRight(40);
-			Logger.WriteLine(id + "Querying server for indexes");
-			var filters = GetFilters(connectionString);
-			result = new Dictionary<int, List<IndexMetadata>>();
-			var parendId = -1;
-			List<IndexMetadata> children = new List<IndexMetadata>();
-			using (var conn = new SqlConnection(connectionString))
+			try
 			{
-				conn.Open();
-				using (var command = conn.CreateCommand())
+				var connInfo = ConnStringParser.GetConnectionInfo(connectionString);
+				string id = ("-- [" + connInfo.DataSource + "].[" + connInfo.InitialCatalog + "] ").PadRight(40);
+				Logger.WriteLine(id + "Querying server for indexes");
+				var filters = GetFilters(connectionString);
+				result = new Dictionary<int, List<IndexMetadata>>();
+				var parendId = -1;
+				List<IndexMetadata> children = new List<IndexMetadata>();
+				using (var conn = new SqlConnection(connectionString))
 				{
-					command.CommandType = CommandType.Text;
-					command.CommandTimeout = CommandTimeout;
-					// Major version "8" becomes 80, so only version 7 or older takes the query
-					// that reports every key column as ascending, because INDEXKEY_PROPERTY is not
-					// used there.
-					if (int.Parse(conn.ServerVersion.Split('.')[0], CultureInfo.InvariantCulture) * 10 <= 70)
+					conn.Open();
+					using (var command = conn.CreateCommand())
 					{
-						command.CommandText = sqlIndexes70;
-					} else
-					{
-						command.CommandText = sqlIndexes;
-					}
-
-					int cnt = 0;
-					using (var reader = command.ExecuteReader())
-					{
-						Logger.WriteLine(id + "Downloading index metadata...");
-						while (reader.Read())
+						command.CommandType = CommandType.Text;
+						command.CommandTimeout = CommandTimeout;
+						// Major version "8" becomes 80, so only version 7 or older takes the query
+						// that reports every key column as ascending, because INDEXKEY_PROPERTY is not
+						// used there.
+						if (int.Parse(conn.ServerVersion.Split('.')[0], CultureInfo.InvariantCulture) * 10 <= 70)
 						{
-							cnt++;
+							command.CommandText = sqlIndexes70;
+						} else
+						{
+							command.CommandText = sqlIndexes;
+						}
 
-							var inxm = new IndexMetadata
+						int cnt = 0;
+						using (var reader = command.ExecuteReader())
+						{
+							Logger.WriteLine(id + "Downloading index metadata...");
+							while (reader.Read())
 							{
-								Id = reader.GetInt32(0),
-								IndexName = reader.GetString(1),
-								IndId = reader.GetInt16(2),
-								ColumnOrder = reader.GetInt16(3),
-								ColumnName = reader.GetString(4),
-								isDescending = !reader.IsDBNull(5) && reader.GetInt32(5) == 1,
-								IsClustered = reader.GetInt32(6) == 1,
-								IsUnique = reader.GetInt32(7) == 1,
-								Type = reader.IsDBNull(8) ? string.Empty : reader.GetString(8)
-							};
-							// Same composite key as GetFilters: object id * 100000 + index id,
-							// computed in long so a large object id cannot overflow int. Example:
-							// object 1977058079, index 3 gives 197705807900003. This stays unique
-							// only while index ids are below 100000.
-							if(filters.TryGetValue(inxm.Id * 100_000L + inxm.IndId, out var filterstr))
-							{
-								inxm.Filter = filterstr;
-							}
+								cnt++;
 
-							// Rows are ordered by object id, index id, key number, so each
-							// object's index columns arrive together and each group keeps index
-							// and key order.
-							if (parendId != inxm.Id)
-							{
-								if (parendId != -1)
+								var inxm = new IndexMetadata
 								{
-									result.Add(parendId, children);
-									children = new List<IndexMetadata>();
+									Id = reader.GetInt32(0),
+									IndexName = reader.GetString(1),
+									IndId = reader.GetInt16(2),
+									ColumnOrder = reader.GetInt16(3),
+									ColumnName = reader.GetString(4),
+									isDescending = !reader.IsDBNull(5) && reader.GetInt32(5) == 1,
+									IsClustered = reader.GetInt32(6) == 1,
+									IsUnique = reader.GetInt32(7) == 1,
+									Type = reader.IsDBNull(8) ? string.Empty : reader.GetString(8)
+								};
+								// Same composite key as GetFilters: object id * 100000 + index id,
+								// computed in long so a large object id cannot overflow int. Example:
+								// object 1977058079, index 3 gives 197705807900003. This stays unique
+								// only while index ids are below 100000.
+								if(filters.TryGetValue(inxm.Id * 100_000L + inxm.IndId, out var filterstr))
+								{
+									inxm.Filter = filterstr;
 								}
-								parendId = inxm.Id;
-							}
 
-							children.Add(inxm);
+								// Rows are ordered by object id, index id, key number, so each
+								// object's index columns arrive together and each group keeps index
+								// and key order.
+								if (parendId != inxm.Id)
+								{
+									if (parendId != -1)
+									{
+										result.Add(parendId, children);
+										children = new List<IndexMetadata>();
+									}
+									parendId = inxm.Id;
+								}
 
-							if (cnt % 10000 == 0)
-							{
-								Logger.WriteLine(id + "Processing {0:n0} index columns...", cnt);
+								children.Add(inxm);
+
+								if (cnt % 10000 == 0)
+								{
+									Logger.WriteLine(id + "Processing {0:n0} index columns...", cnt);
+								}
 							}
 						}
+						// Adds the final object's group; an empty result set leaves the dictionary
+						// empty.
+						if (parendId != -1)
+						{
+							result.Add(parendId, children);
+						}
+						Logger.WriteLine(id + "Processed {0:n0} index columns", cnt);
 					}
-					// Adds the final object's group; an empty result set leaves the dictionary
-					// empty.
-					if (parendId != -1)
-					{
-						result.Add(parendId, children);
-					}
-					Logger.WriteLine(id + "Processed {0:n0} index columns", cnt);
 				}
+			}
+			catch
+			{
+				// Lets the threads waiting for this load, and the next caller, load again.
+				internalIndexCache.CancelLoading(connectionString);
+				throw;
 			}
 
 			internalIndexCache.AddValue(connectionString, result);
@@ -601,92 +627,101 @@ ORDER BY sf.rkeyid, so.name, sf.keyno";
 				return result;
 			}
 
-			// Maps table Id to its bracketed "[schema].[name]" so foreign-key rows, which carry
-			// only object ids, can be shown by name. A key whose table or referenced table is
-			// missing from the table metadata makes the indexer below throw KeyNotFoundException.
-			var tableCache = LoadTableMetadata(connectionString).Values.Select(t => new { t.Id, TableFullName = "[" + t.Schema + "].[" + t.Name + "]" }).ToDictionary(t => t.Id);
-
-
-			result = new Dictionary<int, List<ForeignKeyMetadata>>();
-			using (var conn = new SqlConnection(connectionString))
+			try
 			{
-				conn.Open();
-				using (var command = conn.CreateCommand())
+				// Maps table Id to its bracketed "[schema].[name]" so foreign-key rows, which carry
+				// only object ids, can be shown by name. A key whose table or referenced table is
+				// missing from the table metadata makes the indexer below throw KeyNotFoundException.
+				var tableCache = LoadTableMetadata(connectionString).Values.Select(t => new { t.Id, TableFullName = "[" + t.Schema + "].[" + t.Name + "]" }).ToDictionary(t => t.Id);
+
+
+				result = new Dictionary<int, List<ForeignKeyMetadata>>();
+				using (var conn = new SqlConnection(connectionString))
 				{
-					command.CommandType = CommandType.Text;
-					command.CommandTimeout = CommandTimeout;
-					command.CommandText = sqlForeignKeys;
-					int cnt = 0;
-					var connSb = new SqlConnectionStringBuilder(connectionString);
-					string id = ("-- [" + connSb.DataSource + "].[" + connSb.InitialCatalog + "] ").PadRight(40);
-					Logger.WriteLine(id + "Querying server for foreign Keys");
-					var parentId = -1;
-					string prevfkName = null;
-					List<ForeignKeyMetadata> children = new List<ForeignKeyMetadata>();
-					ForeignKeyMetadata fkm = null;
-					using (var reader = command.ExecuteReader())
+					conn.Open();
+					using (var command = conn.CreateCommand())
 					{
-						Logger.WriteLine(id + "Downloading foreign Keys...");
-						while (reader.Read())
+						command.CommandType = CommandType.Text;
+						command.CommandTimeout = CommandTimeout;
+						command.CommandText = sqlForeignKeys;
+						int cnt = 0;
+						var connSb = new SqlConnectionStringBuilder(connectionString);
+						string id = ("-- [" + connSb.DataSource + "].[" + connSb.InitialCatalog + "] ").PadRight(40);
+						Logger.WriteLine(id + "Querying server for foreign Keys");
+						var parentId = -1;
+						string prevfkName = null;
+						List<ForeignKeyMetadata> children = new List<ForeignKeyMetadata>();
+						ForeignKeyMetadata fkm = null;
+						using (var reader = command.ExecuteReader())
 						{
-							cnt++;
-
-							var fkName = reader.GetString(0);
-							var tableId = reader.GetInt32(1);
-							var refTable = reader.GetInt32(2);
-
-							// Grouping is by referenced table (rkeyid), matching the ORDER BY; the
-							// result is keyed by the table being referenced, not by the table that
-							// owns the key.
-							if (parentId != refTable)
+							Logger.WriteLine(id + "Downloading foreign Keys...");
+							while (reader.Read())
 							{
-								if (parentId != -1)
+								cnt++;
+
+								var fkName = reader.GetString(0);
+								var tableId = reader.GetInt32(1);
+								var refTable = reader.GetInt32(2);
+
+								// Grouping is by referenced table (rkeyid), matching the ORDER BY; the
+								// result is keyed by the table being referenced, not by the table that
+								// owns the key.
+								if (parentId != refTable)
 								{
-									result.Add(parentId, children);
-									children = new List<ForeignKeyMetadata>();
+									if (parentId != -1)
+									{
+										result.Add(parentId, children);
+										children = new List<ForeignKeyMetadata>();
+									}
+									parentId = refTable;
 								}
-								parentId = refTable;
-							}
 
-							// Consecutive rows with the same name are columns of one multi-column
-							// key, ordered by keyno, so only a name change starts a new
-							// ForeignKeyMetadata. A name change always happens when the referenced
-							// table changes, since keys are sorted by rkeyid first.
-							if (prevfkName != fkName)
-							{
-								fkm = new ForeignKeyMetadata
+								// Consecutive rows with the same name are columns of one multi-column
+								// key, ordered by keyno, so only a name change starts a new
+								// ForeignKeyMetadata. A name change always happens when the referenced
+								// table changes, since keys are sorted by rkeyid first.
+								if (prevfkName != fkName)
 								{
-									FKName = fkName,
-									TableAndSchemaName = tableCache[tableId].TableFullName,
-									RefTableName = tableCache[refTable].TableFullName,
-									OnDelete = reader.GetInt32(3) == 1,
-									OnUpdate = reader.GetInt32(4) == 1,
-									NotForReplication = reader.GetInt32(5) == 1
-								};
-								children.Add(fkm);
-								prevfkName = fkName;
-							}
+									fkm = new ForeignKeyMetadata
+									{
+										FKName = fkName,
+										TableAndSchemaName = tableCache[tableId].TableFullName,
+										RefTableName = tableCache[refTable].TableFullName,
+										OnDelete = reader.GetInt32(3) == 1,
+										OnUpdate = reader.GetInt32(4) == 1,
+										NotForReplication = reader.GetInt32(5) == 1
+									};
+									children.Add(fkm);
+									prevfkName = fkName;
+								}
 
-							fkm.Columns.Add(new ForeignKeyMetadata.ColumnPair
-							{
-								ColName = reader.GetString(6),
-								RefColName = reader.GetString(7)
-							});
+								fkm.Columns.Add(new ForeignKeyMetadata.ColumnPair
+								{
+									ColName = reader.GetString(6),
+									RefColName = reader.GetString(7)
+								});
 
-							if (cnt % 10000 == 0)
-							{
-								Logger.WriteLine(id + "Processing {0:n0} foreign Keys...", cnt);
+								if (cnt % 10000 == 0)
+								{
+									Logger.WriteLine(id + "Processing {0:n0} foreign Keys...", cnt);
+								}
 							}
 						}
+						// Flushes the last referenced table's keys; with no foreign keys the result is
+						// empty.
+						if (parentId != -1)
+						{
+							result.Add(parentId, children);
+						}
+						Logger.WriteLine(id + "Processed {0:n0} foreign Keys", cnt);
 					}
-					// Flushes the last referenced table's keys; with no foreign keys the result is
-					// empty.
-					if (parentId != -1)
-					{
-						result.Add(parentId, children);
-					}
-					Logger.WriteLine(id + "Processed {0:n0} foreign Keys", cnt);
 				}
+			}
+			catch
+			{
+				// Lets the threads waiting for this load, and the next caller, load again.
+				internalForeignKeyCache.CancelLoading(connectionString);
+				throw;
 			}
 			internalForeignKeyCache.AddValue(connectionString, result);
 			return result;
@@ -907,7 +942,7 @@ ORDER BY sf.rkeyid, so.name, sf.keyno";
                             INNER JOIN sys.columns c (NOLOCK) ON c.object_id = o.object_id
                             INNER JOIN sys.indexes i (NOLOCK) ON i.object_id = o.object_id  and i.index_id in (0,1)
                             INNER JOIN (
-									select object_id id, sum(in_row_used_page_count+ lob_used_page_count+ row_overflow_used_page_count) dpages, max(row_count) rowcnt
+									select object_id id, sum(in_row_used_page_count+ lob_used_page_count+ row_overflow_used_page_count) dpages, sum(row_count) rowcnt
 									from sys.dm_db_partition_stats (NOLOCK) 
 									where index_id in (0,1)
 									group by object_id

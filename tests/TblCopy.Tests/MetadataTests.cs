@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.SqlServer.Management.Smo;
 using TblCopy.DataTransfer;
 using TblCopy.Metadata;
@@ -28,6 +30,45 @@ namespace TblCopy.Tests
             Assert.Equal("((1))", order.Columns.Single(c => c.Name == "Quantity").DefaultValue);
             var name = tables["dbo.Customer"].Columns[1];
             Assert.Equal((200, "SQL_Latin1_General_CP1_CI_AS"), (name.MaxLength.Value, name.CollationName));
+            // Numbered from 1 in every table, the first one read (dbo.AuditLog) as well as the later ones.
+            Assert.Equal(new[] { 1, 2, 3 }, tables["dbo.AuditLog"].Columns.Select(c => c.Order));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, order.Columns.Select(c => c.Order));
+        }
+
+        [Fact]
+        public void FailedLoadLetsTheNextCallerLoadAgain()
+        {
+            var standIn = new StandIn();
+            string gone = standIn.ConnectionString("Gone") + ";Connect Timeout=2";
+            standIn.Dispose();
+
+            Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadTableMetadata(gone));
+            var second = Task.Run(() => Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadIndexMetadata(gone)))
+                .ContinueWith(t => Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadTableMetadata(gone)));
+
+            Assert.True(second.Wait(TimeSpan.FromSeconds(60)), "the second load waits for the failed one forever");
+        }
+
+        [Theory]
+        [InlineData("Provider=Oracle;User Id=u;data source=orcl;Initial Catalog=SALES", "data source=orcl;Initial Catalog=SALES")]
+        [InlineData("Provider=Oracle;Initial Catalog=SALES;User Id=u", "Initial Catalog=SALES;User Id=u")]
+        public void OracleConnectionStringIsParsedWhateverTheDataSourceKey(string connectionString, string oracleConnectionString)
+        {
+            var info = ConnStringParser.GetConnectionInfo(connectionString);
+
+            Assert.Equal(("Oracle", "SALES", oracleConnectionString), (info.Provider, info.InitialCatalog, info.ProviderConnectionString));
+        }
+
+        [Fact]
+        public void FailedStatementShowsTheSchemaErrorAsItsMessage()
+        {
+            using var standIn = new StandIn();
+            var copier = new DatabaseCopier(true) { TargetConnectionString = standIn.ConnectionString("Empty") };
+
+            Exception error = Assert.ThrowsAny<Exception>(() => copier.ExecuteSql("dbo", "Missing", "Checks", "ALTER TABLE [dbo].[Missing] ADD CONSTRAINT [CK_A] CHECK ([A] > 0)"));
+
+            Assert.Contains("SCHEMA ERROR", error.Message);
+            Assert.Contains("Script: ALTER TABLE [dbo].[Missing]", error.Message);
         }
 
         [Fact]

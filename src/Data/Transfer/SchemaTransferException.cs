@@ -51,14 +51,18 @@ namespace TblCopy.Data.Transfer
         }
 
         /// <summary>
-        /// Only the base state is restored here. The custom properties written by GetObjectData are
-        /// not read back, so they are null after deserialization.
+        /// Reads back the custom properties that GetObjectData writes.
         /// </summary>
         protected SchemaTransferException(
           SerializationInfo info,
           StreamingContext context)
             : base(info, context)
         {
+            DatabaseName = info.GetString("DatabaseName");
+            SchemaName = info.GetString("SchemaName");
+            InstanceName = info.GetString("InstanceName");
+            InstanceType = info.GetString("InstanceType");
+            Script = info.GetString("Script");
         }
         #endregion
 
@@ -71,11 +75,10 @@ namespace TblCopy.Data.Transfer
         public string Script { get; private set; }
 
         /// <summary>
-        /// This declaration hides Exception.Message rather than overriding it. Code that holds the
-        /// object as Exception gets the empty base message, which is why ToString returns this
-        /// text.
+        /// Overrides Exception.Message, so code that holds the object as Exception gets this text
+        /// too; ToString returns it as well.
         /// </summary>
-        public string Message
+        public override string Message
         {
             get
             {
@@ -129,8 +132,7 @@ namespace TblCopy.Data.Transfer
           SerializationInfo info,
           StreamingContext context)
         {
-            // These keys are written here, but the serialization constructor above does not read
-            // them.
+            // These keys are read back by the serialization constructor above.
             info.AddValue("DatabaseName", DatabaseName);
             info.AddValue("SchemaName", SchemaName);
             info.AddValue("InstanceName", InstanceName);
