@@ -51,14 +51,15 @@ namespace TblCopy.DataTransfer
 
 		public DatabaseCopier() : this(true)
 		{
-			// The patch is installed on every parameterless construction. A second DatabaseCopier
-			// would patch the same method again.
+			// The patch is installed by the first parameterless construction only. A second
+			// DatabaseCopier finds it in place, so the postfix runs once per bulk command.
 			var harmony = new Harmony("com.example.tblcopy.orderby");
 
 			var original = typeof(SqlBulkCopy).GetMethod("AnalyzeTargetAndCreateUpdateBulkCommand", BindingFlags.Instance | BindingFlags.NonPublic);
 			var postfix = typeof(DatabaseCopier).GetMethod("AnalyzeTargetAndCreateUpdateBulkCommandPost");
 
-			harmony.Patch(original, null, new HarmonyMethod(postfix));
+			if (!Harmony.HasAnyPatches(harmony.Id))
+				harmony.Patch(original, null, new HarmonyMethod(postfix));
 		}
 
 		/// <summary>
@@ -1091,8 +1092,8 @@ namespace TblCopy.DataTransfer
 		}
 
 		/// <summary>
-		/// A function counts as "independent" (created before the tables) when its dependency walk
-		/// reaches any table. Every other function goes to "dependent". Both lists keep the
+		/// A function counts as "dependent" (created after the tables) when its dependency walk
+		/// reaches any table. Every other function goes to "independent". Both lists keep the
 		/// dependency order.
 		/// </summary>
 		private List<UserDefinedFunction> GetUserDefinedFunctionSeperateList(IFilter filterClause, out List<UserDefinedFunction> independent
@@ -1122,13 +1123,13 @@ namespace TblCopy.DataTransfer
 				{
 					if (node.Urn.XPathExpression[2].Name == "Table")
 					{
-						independent.Add(varUserDefinedFunction);
+						dependent.Add(varUserDefinedFunction);
 						break;
 					}
 				}
-				if (!independent.Contains(varUserDefinedFunction))
+				if (!dependent.Contains(varUserDefinedFunction))
 				{
-					dependent.Add(varUserDefinedFunction);
+					independent.Add(varUserDefinedFunction);
 				}
 				// The URN collection is cleared after each function so that each walk covers one
 				// function only.

@@ -479,7 +479,7 @@ namespace TblCopy.Metadata
                         }
                         if (definition.EndsWith("*/", StringComparison.OrdinalIgnoreCase))
                         {
-                            var idx = definition.IndexOf("*/");
+                            var idx = definition.LastIndexOf("/*");
                             if (idx > 0)
                                 definition = definition.Substring(0, idx);
                         }
@@ -663,10 +663,6 @@ namespace TblCopy.Metadata
                         str.Append("[" + col.RefColName + "]");
                     }
                     str.AppendLine(")");
-                    if (fk.NotForReplication)
-                    {
-                        str.AppendLine("NOT FOR REPLICATION");
-                    }
                     if (fk.OnUpdate)
                     {
                         str.AppendLine("ON UPDATE CASCADE");
@@ -674,6 +670,11 @@ namespace TblCopy.Metadata
                     if (fk.OnDelete)
                     {
                         str.AppendLine("ON DELETE CASCADE");
+                    }
+                    // NOT FOR REPLICATION is the last clause of a foreign key.
+                    if (fk.NotForReplication)
+                    {
+                        str.AppendLine("NOT FOR REPLICATION");
                     }
                     str.AppendLine();
                 }

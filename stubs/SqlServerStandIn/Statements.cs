@@ -710,9 +710,11 @@ namespace SqlServerStandIn
                 }
                 else if (p.Accept("NOT"))
                 {
+                    // The last clause of a foreign key: ON DELETE/UPDATE after it is a syntax error.
                     p.Expect("FOR");
                     p.Expect("REPLICATION");
                     constraint.NotForReplication = true;
+                    break;
                 }
                 else break;
             }

@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TblCopy.DataTransfer;
 using TblCopy.Metadata;
 using Xunit;
 
@@ -37,7 +38,11 @@ namespace TblCopy.Tests
         [Fact]
         public void ExpressionCopyCreatesSchemaTablesRowsIndexesAndKeys()
         {
-            using var standIn = new StandIn(StandIn.Example("source.sql"));
+            using var standIn = new StandIn(StandIn.Example("source.sql"), @"USE [SalesSource]
+ALTER TABLE [sales].[Order] DROP CONSTRAINT [FK_Order_Customer]
+ALTER TABLE [sales].[Order] ADD CONSTRAINT [FK_Order_Customer] FOREIGN KEY ([CustomerId]) REFERENCES [dbo].[Customer] ([CustomerId]) ON DELETE CASCADE NOT FOR REPLICATION");
+            // A second copier made the way Main makes one must not add the ORDER hint twice.
+            new DatabaseCopier();
             string source = standIn.ConnectionString("SalesSource"), target = standIn.ConnectionString("SalesTarget");
             string folder = ProgramRunner.NewWorkFolder();
             string scripts = Directory.CreateDirectory(Path.Combine(folder, "Scripts", "SalesSource", "NonClusteredIndexes")).FullName;
@@ -58,10 +63,13 @@ namespace TblCopy.Tests
             Assert.Contains(indexes[tables["sales.Order"].Id], i => i.IndexName == "PK_Order" && i.IsClustered);
             Assert.Contains(indexes[tables["dbo.Customer"].Id], i => i.IndexName == "IX_Customer_Name" && !i.IsClustered);
             Assert.Contains(MetadataProvider.LoadConstraintMetadata(check)[tables["sales.Order"].Id], c => c.ConstraintName == "CK_Order_Quantity");
-            Assert.Equal("FK_Order_Customer", MetadataProvider.LoadForeignKeyMetadata(check)[tables["dbo.Customer"].Id].Single().FKName);
+            var fk = MetadataProvider.LoadForeignKeyMetadata(check)[tables["dbo.Customer"].Id].Single();
+            Assert.Equal(("FK_Order_Customer", true, true), (fk.FKName, fk.OnDelete, fk.NotForReplication));
 
-            Assert.Contains("insert bulk [sales].[Order]", File.ReadAllText(Path.Combine(folder, "run.sql")));
-            Assert.Contains("ORDER([OrderId] DESC))", File.ReadAllText(Path.Combine(folder, "run.sql")));
+            string sql = File.ReadAllText(Path.Combine(folder, "run.sql"));
+            Assert.Contains("insert bulk [sales].[Order]", sql);
+            Assert.Contains("ORDER([OrderId] DESC))", sql);
+            Assert.Equal(Regex.Matches(sql, "insert bulk").Count, Regex.Matches(sql, @"ORDER\(").Count);
             Assert.Contains("Copied", File.ReadAllText(Path.Combine(folder, "run.txt")));
             Assert.DoesNotContain("ERROR", output);
         }
