@@ -278,6 +278,7 @@ namespace TblCopy
                                                        CreateNonClusteredIndexes = step.AllowIndex ?? step.Data,
                                                        CreateConstraints = step.AllowForeignKey ?? step.Data,
                                                        CreateTriggers = step.AllowTrigger ?? step.Data,
+                                                       CreateFulltextIndex = step.AllowIndex ?? step.Data,
 
                                                        // Foreign Key depends on clustered index, so it needs to be after data is copied.
                                                        CreateForeignKeys = step.AllowForeignKey ?? step.Data,

@@ -78,6 +78,8 @@ namespace TblCopy.DataTransfer
               (source.Version <= 70),
               item.KeepIdentity,
               item.KeepNulls);
+            // A retry that succeeds leaves no error from the attempts before it.
+            item.TransferError = null;
             //Final update event
             item.UpdateNotCommitedProgress(0);
             // A result of -1 or less raises no completion event, yet still ends the retries for

@@ -116,9 +116,10 @@ namespace TblCopy.DataTransfer
                     (RecordTransferred *
                      (Convert.ToDouble(DataSpaceUsed) / Convert.ToDouble(TotalRecords)));
 
-                // This also moves the baseline used by GetCurrentMBps, so the next current-rate
-                // reading starts from here.
+                // This also moves the baseline used by GetCurrentMBps, records and time alike, so
+                // the next current-rate reading starts from here.
                 LastRecordTransferred = RecordTransferred;
+                LastElapsedMilliseconds = timePassed;
 
                 double mbps = (mbTransferred * 8) / (timePassed * 1000);
                 return "at " + mbps.ToString("n1", CultureInfo.InvariantCulture) + " Avg Mbps ";
