@@ -36,17 +36,17 @@ namespace TblCopy.Tests
         }
 
         [Fact]
-        public void FailedLoadLetsTheNextCallerLoadAgain()
+        public async Task FailedLoadLetsTheNextCallerLoadAgain()
         {
             var standIn = new StandIn();
             string gone = standIn.ConnectionString("Gone") + ";Connect Timeout=2";
             standIn.Dispose();
 
             Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadTableMetadata(gone));
-            var second = Task.Run(() => Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadIndexMetadata(gone)))
-                .ContinueWith(t => Assert.ThrowsAny<Exception>(() => MetadataProvider.LoadTableMetadata(gone)));
+            var second = Task.Run(() => MetadataProvider.LoadTableMetadata(gone));
 
-            Assert.True(second.Wait(TimeSpan.FromSeconds(60)), "the second load waits for the failed one forever");
+            Assert.True(await Task.WhenAny(second, Task.Delay(TimeSpan.FromSeconds(60))) == second, "the second load waits for the failed one forever");
+            await Assert.ThrowsAnyAsync<Exception>(() => second);
         }
 
         [Theory]
