@@ -70,8 +70,9 @@ namespace TblCopy.Metadata
                     {
                         if (!internalCacheLoading.Contains(connectionString))
                         {
-                            // The loading set is cleared only after the value is stored, so the
-                            // cache lookup below finds it unless Remove ran in between.
+                            // The loading set is cleared after the value is stored, so the cache
+                            // lookup below finds it unless Remove ran in between, or the load
+                            // failed and CancelLoading cleared it.
                             break;
                         }
                     }
