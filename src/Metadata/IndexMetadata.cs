@@ -33,7 +33,7 @@ namespace TblCopy.Metadata
         /// <summary>
         /// Flag that it is descending or not
         /// </summary>
-        public bool isDescending { get; set; }
+        public bool IsDescending { get; set; }
 
         /// <summary>
         /// Flag that is it clustered or not

@@ -108,7 +108,7 @@ namespace TblCopy.Metadata
 							columnOrder++;
 
 							var tableSchema = reader.GetString(1);
-							var TableName = reader.GetString(2);
+							var tableName = reader.GetString(2);
 							var columnMd = new ColumnMetadata
 							{
 								Name = reader.GetString(3),
@@ -133,7 +133,7 @@ namespace TblCopy.Metadata
 								ComputedDefinition = reader.IsDBNull(25) ? string.Empty : reader.GetString(25).Trim(),
 							};
 
-							var fullTableName = tableSchema + "." + TableName;
+							var fullTableName = tableSchema + "." + tableName;
 							// Relies on the query's ORDER BY schema, table, column order: all
 							// columns of one table arrive together, so a change of name closes the
 							// previous table. If rows of a table were split, Dictionary.Add would
@@ -161,7 +161,7 @@ namespace TblCopy.Metadata
 							{
 								tableMetadata.Database = reader.GetString(0);
 								tableMetadata.Schema = tableSchema;
-								tableMetadata.Name = TableName;
+								tableMetadata.Name = tableName;
 
 								// Id comes from the query's Id column; every Oracle row reports 0
 								// there, so Oracle tables cannot be told apart by Id and
@@ -228,7 +228,7 @@ namespace TblCopy.Metadata
 							columnOrder++;
 
 							string tableSchema = reader.GetString(1);
-							string TableName = reader.GetString(2);
+							string tableName = reader.GetString(2);
 							var columnMd = new ColumnMetadata
 							{
 								Name = reader.GetString(3),
@@ -253,7 +253,7 @@ namespace TblCopy.Metadata
 								ComputedDefinition = reader.IsDBNull(25) ? string.Empty : reader.GetString(25).Trim(),
 							};
 
-							var fullTableName = tableSchema + "." + TableName;
+							var fullTableName = tableSchema + "." + tableName;
 							if (prevFullTableName != fullTableName)
 							{
 								if (prevFullTableName != null)
@@ -272,7 +272,7 @@ namespace TblCopy.Metadata
 							{
 								tableMetadata.Database = reader.GetString(0);
 								tableMetadata.Schema = tableSchema;
-								tableMetadata.Name = TableName;
+								tableMetadata.Name = tableName;
 
 								tableMetadata.Id = Convert.ToInt32(reader[14], CultureInfo.InvariantCulture);
 								tableMetadata.AnsiNullsStatus = reader.IsDBNull(20) || reader.GetInt32(20) == 1;
@@ -365,7 +365,7 @@ ORDER BY isnull(c.id, o.parent_obj), o.name, c.name";
 							while (reader.Read())
 							{
 								cnt++;
-								var ifk = new ConstraintMetadata
+								var constraintMetadata = new ConstraintMetadata
 								{
 									ParentId = reader.GetInt32(0),
 									ColumnName = reader.IsDBNull(1) ? null : reader.GetString(1),
@@ -377,16 +377,16 @@ ORDER BY isnull(c.id, o.parent_obj), o.name, c.name";
 								// Relies on ORDER BY ParentId so all constraints of one object are
 								// consecutive; -1 marks that no group has been started yet, since
 								// object ids from the query are not -1.
-								if (parentId != ifk.ParentId)
+								if (parentId != constraintMetadata.ParentId)
 								{
 									if (parentId != -1)
 									{
 										result.Add(parentId, children);
 										children = new List<ConstraintMetadata>();
 									}
-									parentId = ifk.ParentId;
+									parentId = constraintMetadata.ParentId;
 								}
-								children.Add(ifk);
+								children.Add(constraintMetadata);
 
 								if (cnt % 10000 == 0)
 								{
@@ -477,7 +477,7 @@ Where filter_definition is not null";
 				Logger.WriteLine(id + "Querying server for indexes");
 				var filters = GetFilters(connectionString);
 				result = new Dictionary<int, List<IndexMetadata>>();
-				var parendId = -1;
+				var parentId = -1;
 				List<IndexMetadata> children = new List<IndexMetadata>();
 				using (var conn = new SqlConnection(connectionString))
 				{
@@ -505,14 +505,14 @@ Where filter_definition is not null";
 							{
 								cnt++;
 
-								var inxm = new IndexMetadata
+								var indexMetadata = new IndexMetadata
 								{
 									Id = reader.GetInt32(0),
 									IndexName = reader.GetString(1),
 									IndId = reader.GetInt16(2),
 									ColumnOrder = reader.GetInt16(3),
 									ColumnName = reader.GetString(4),
-									isDescending = !reader.IsDBNull(5) && reader.GetInt32(5) == 1,
+									IsDescending = !reader.IsDBNull(5) && reader.GetInt32(5) == 1,
 									IsClustered = reader.GetInt32(6) == 1,
 									IsUnique = reader.GetInt32(7) == 1,
 									Type = reader.IsDBNull(8) ? string.Empty : reader.GetString(8)
@@ -521,25 +521,25 @@ Where filter_definition is not null";
 								// computed in long so a large object id cannot overflow int. Example:
 								// object 1977058079, index 3 gives 197705807900003. This stays unique
 								// only while index ids are below 100000.
-								if(filters.TryGetValue(inxm.Id * 100_000L + inxm.IndId, out var filterstr))
+								if(filters.TryGetValue(indexMetadata.Id * 100_000L + indexMetadata.IndId, out var filterstr))
 								{
-									inxm.Filter = filterstr;
+									indexMetadata.Filter = filterstr;
 								}
 
 								// Rows are ordered by object id, index id, key number, so each
 								// object's index columns arrive together and each group keeps index
 								// and key order.
-								if (parendId != inxm.Id)
+								if (parentId != indexMetadata.Id)
 								{
-									if (parendId != -1)
+									if (parentId != -1)
 									{
-										result.Add(parendId, children);
+										result.Add(parentId, children);
 										children = new List<IndexMetadata>();
 									}
-									parendId = inxm.Id;
+									parentId = indexMetadata.Id;
 								}
 
-								children.Add(inxm);
+								children.Add(indexMetadata);
 
 								if (cnt % 10000 == 0)
 								{
@@ -549,9 +549,9 @@ Where filter_definition is not null";
 						}
 						// Adds the final object's group; an empty result set leaves the dictionary
 						// empty.
-						if (parendId != -1)
+						if (parentId != -1)
 						{
-							result.Add(parendId, children);
+							result.Add(parentId, children);
 						}
 						Logger.WriteLine(id + "Processed {0:n0} index columns", cnt);
 					}

@@ -184,7 +184,7 @@ namespace TblCopy.Metadata
                 {
                     if (sbOrderByClause.Length > 0)
                         sbOrderByClause.AppendLine(", ");
-                    sbOrderByClause.Append("[" + indexCol.ColumnName + "] " + (indexCol.isDescending ? "DESC" : "ASC"));
+                    sbOrderByClause.Append("[" + indexCol.ColumnName + "] " + (indexCol.IsDescending ? "DESC" : "ASC"));
                     // Find returns null if the index names a column that is missing from the table
                     // metadata, and reading IsComputed then throws.
                     if (tbl.Columns.Find(t=>t.Name == indexCol.ColumnName).IsComputed)
@@ -412,7 +412,7 @@ namespace TblCopy.Metadata
                         str.AppendLine(",");
                     }
                     str.Append("\t");
-                    str.Append("[" + index.ColumnName + "] " + (index.isDescending ? "DESC" : "ASC"));
+                    str.Append("[" + index.ColumnName + "] " + (index.IsDescending ? "DESC" : "ASC"));
                 }
             }
             // The ")" here closes the key list before INCLUDE. Otherwise the closing ")" after the

@@ -81,7 +81,7 @@ namespace TblCopy.Tests
 
             var orderIndexes = MetadataProvider.LoadIndexMetadata(source)[orderId];
             var pk = orderIndexes.Single(i => i.IndexName == "PK_Order");
-            Assert.Equal(("PK", true, true), (pk.Type, pk.IsClustered, pk.isDescending));
+            Assert.Equal(("PK", true, true), (pk.Type, pk.IsClustered, pk.IsDescending));
             var filtered = orderIndexes.Single(i => i.IndexName == "IX_Order_Shipped");
             Assert.Equal(("([Shipped] = 1)", false), (filtered.Filter, filtered.IsClustered));
             Assert.Contains(MetadataProvider.LoadIndexMetadata(source)[customerId], i => i.IndexName == "IX_Customer_Name" && i.ColumnName == "Email" && i.ColumnOrder == 0);
@@ -114,7 +114,7 @@ namespace TblCopy.Tests
                 c.NumericScale, c.IsNullable, c.IdentitySeed, c.IdentityIncrement, c.CollationName, c.DefaultValue)));
             Assert.Equal(Describe(order), Describe(copy));
             var index = MetadataProvider.LoadIndexMetadata(target)[copy.Id].Single();
-            Assert.Equal(("PK_Order", "PK", true, true), (index.IndexName, index.Type, index.IsClustered, index.isDescending));
+            Assert.Equal(("PK_Order", "PK", true, true), (index.IndexName, index.Type, index.IsClustered, index.IsDescending));
         }
 
         [Fact]
