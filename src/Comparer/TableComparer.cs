@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
-using System.Threading. Tasks;
+using System.Threading.Tasks;
 using TblCopy.Filter;
 using TblCopy.Metadata;
 
@@ -13,7 +13,7 @@ namespace TblCopy.Comparer
     {
         public static int CommandTimeout { get; set; }
 
-        #region CheckIfAlreadyCopied
+        #region CompareSchema
 
         /// <summary>
         /// Fills result with what each table needs: create when it is missing in the target, drop
@@ -39,9 +39,9 @@ namespace TblCopy.Comparer
             {
                 if (!target.TryGetValue(table.Key, out var targetMetadata))
                 {
-                    var tablesult = TryAddResult(result, table);
+                    var tableResult = TryAddResult(result, table);
 
-                    tablesult.CreateTable = true;
+                    tableResult.CreateTable = true;
                 }
                 else
                 {
@@ -62,10 +62,10 @@ namespace TblCopy.Comparer
                             if (string.Compare(originColumnMetadata.Name, targetColumnMetadata.Name,
                                     StringComparison.OrdinalIgnoreCase) != 0)
                             {
-                                var tablesult = TryAddResult(result, table);
-                                tablesult.DropTable = true;
-                                tablesult.CreateTable = true;
-                                tablesult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
+                                var tableResult = TryAddResult(result, table);
+                                tableResult.DropTable = true;
+                                tableResult.CreateTable = true;
+                                tableResult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
                                     "Mismatch in the name of column {0} and {1}", originColumnMetadata.Name,
                                     targetColumnMetadata.Name));
                                 break;
@@ -73,10 +73,10 @@ namespace TblCopy.Comparer
 
                             if (!CompareColumnDataType(originColumnMetadata, targetColumnMetadata))
                             {
-                                var tablesult = TryAddResult(result, table);
-                                tablesult.DropTable = true;
-                                tablesult.CreateTable = true;
-                                tablesult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
+                                var tableResult = TryAddResult(result, table);
+                                tableResult.DropTable = true;
+                                tableResult.CreateTable = true;
+                                tableResult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
                                     "Mismatch in the type of column {0} ({1} <> {2})", originColumnMetadata.Name,
                                     originColumnMetadata.DataType, targetColumnMetadata.DataType));
                                 break;
@@ -84,10 +84,10 @@ namespace TblCopy.Comparer
 
                             if (originColumnMetadata.IsNullable != targetColumnMetadata.IsNullable)
                             {
-                                var tablesult = TryAddResult(result, table);
-                                tablesult.DropTable = true;
-                                tablesult.CreateTable = true;
-                                tablesult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
+                                var tableResult = TryAddResult(result, table);
+                                tableResult.DropTable = true;
+                                tableResult.CreateTable = true;
+                                tableResult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
                                     "Mismatch in the nullability of column {0}", originColumnMetadata.Name));
                                 break;
                             }
@@ -95,10 +95,10 @@ namespace TblCopy.Comparer
                             if (Comparer<string>.Default.Compare(originColumnMetadata.CollationName,
                                     targetColumnMetadata.CollationName) != 0)
                             {
-                                var tablesult = TryAddResult(result, table);
-                                tablesult.DropTable = true;
-                                tablesult.CreateTable = true;
-                                tablesult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
+                                var tableResult = TryAddResult(result, table);
+                                tableResult.DropTable = true;
+                                tableResult.CreateTable = true;
+                                tableResult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
                                     "Mismatch in the collation of column {0} ({1} <> {2})",
                                     originColumnMetadata.Name, originColumnMetadata.CollationName,
                                     targetColumnMetadata.CollationName));
@@ -116,10 +116,10 @@ namespace TblCopy.Comparer
                     }
                     else
                     {
-                        var tablesult = TryAddResult(result, table);
-                        tablesult.DropTable = true;
-                        tablesult.CreateTable = true;
-                        tablesult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
+                        var tableResult = TryAddResult(result, table);
+                        tableResult.DropTable = true;
+                        tableResult.CreateTable = true;
+                        tableResult.Comments.Add(string.Format(CultureInfo.InvariantCulture,
                             "Mismatch in the column count of origin({0}) and target({1}) schema",
                             originMetadata.Columns.Count,
                             targetMetadata.Columns.Count));
@@ -151,13 +151,13 @@ namespace TblCopy.Comparer
             string name)
         {
             var key = $"{schema}.{name}";
-            if (!result.TryGetValue(key, out var tablesult))
+            if (!result.TryGetValue(key, out var tableResult))
             {
-                tablesult = new TableFilterDetail();
-                result.Add(key, tablesult);
+                tableResult = new TableFilterDetail();
+                result.Add(key, tableResult);
             }
 
-            return tablesult;
+            return tableResult;
         }
 
         #endregion

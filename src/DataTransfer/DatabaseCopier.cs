@@ -75,8 +75,8 @@ namespace TblCopy.DataTransfer
 			// and the table name ends one character before the first '('. For example, "insert
 			// bulk [dbo].[T]([a] int)" yields "[dbo].[T]". Changing the prefix length or the
 			// bracket search breaks the lookup.
-			var splittedString = __result.Substring(12, index - 13);
-			string orderByClause = scriptCache.ScriptOrderByUsingClusteredIndex(splittedString, out bool clusteredColumnIsComputed);
+			var tableName = __result.Substring(12, index - 13);
+			string orderByClause = scriptCache.ScriptOrderByUsingClusteredIndex(tableName, out bool clusteredColumnIsComputed);
 			// A computed clustered key column cannot be named in the ORDER hint. An empty clause
 			// means there is no clustered index, so the command is left unchanged in both cases.
 			if (!clusteredColumnIsComputed && orderByClause.Length > 0)
@@ -139,7 +139,7 @@ namespace TblCopy.DataTransfer
 
 			this.CreateFullTextCatalog(filterClause);
 			this.CreateFullTextStopList(filterClause);
-			this.CreateUserDefinedDatatType(filterClause);
+			this.CreateUserDefinedDataType(filterClause);
 
 			// Functions are split into two lists. One list is created before the tables, which may
 			// use them in column definitions, defaults or checks. The other is created after the
@@ -163,24 +163,24 @@ namespace TblCopy.DataTransfer
 		/// </summary>
 		private static Database GetDatabaseInstance(string connStrServerDB)
 		{
-			var connectionString = new Microsoft.Data.SqlClient.SqlConnection(connStrServerDB);
-			string databaseName = connectionString.Database;
-			var serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection(connectionString);
+			var connection = new Microsoft.Data.SqlClient.SqlConnection(connStrServerDB);
+			string databaseName = connection.Database;
+			var serverConnection = new Microsoft.SqlServer.Management.Common.ServerConnection(connection);
 			var server = new Server(serverConnection);
 			// SetDefaultInitFields(true) makes SMO fetch all properties when collections load,
 			// instead of one round trip per property.
 			server.SetDefaultInitFields(true);
 
-			Database tempDB = null;
+			Database database = null;
 			foreach (Database db in server.Databases)
 			{
 				if (string.Compare(db.Name, databaseName, StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					tempDB = db;
+					database = db;
 					break;
 				}
 			}
-			return tempDB;
+			return database;
 		}
 
 		private void LoadSchemaMapping()
@@ -457,17 +457,12 @@ namespace TblCopy.DataTransfer
 			}
 		}
 
-		private void CreateUserDefinedDatatType(IFilter filterClause)
+		private void CreateUserDefinedDataType(IFilter filterClause)
 		{
 			if (!filterClause.DatabaseLevelFilter.CreateUDTs)
 			{
 				return;
 			}
-
-			// These options are never passed on.
-			ScriptingOptions scriptOptions = new ScriptingOptions();
-
-			scriptOptions.WithDependencies = false;
 
 			foreach (UserDefinedDataType varUserDefinedDataType in this.sourceDb.UserDefinedDataTypes)
 			{
@@ -743,8 +738,6 @@ namespace TblCopy.DataTransfer
 						// Reloaded, so a table this run has just created is found.
 						var targetTableMetasDict = MetadataProvider.ReLoadTableMetadata(TargetConnectionString);
 						var targetIndexMetasDict = MetadataProvider.LoadIndexMetadata(TargetConnectionString);
-						// This dictionary is loaded from the target connection, not the source.
-						var sourceIndexMetasDict = MetadataProvider.LoadIndexMetadata(TargetConnectionString);
 						var targetTableMeta = targetTableMetasDict[qualifiedTableName];
 
 						var targetTableId = targetTableMeta.Id;
@@ -756,7 +749,7 @@ namespace TblCopy.DataTransfer
 							CreateNonClusteredIndexes(metadata, filterClause);
 						}
 
-						if (!sourceIndexMetasDict.ContainsKey(targetTableId))
+						if (!targetIndexMetasDict.ContainsKey(targetTableId))
 						{
 							CreateConstraints(metadata, filterClause);
 						}
@@ -1040,7 +1033,7 @@ namespace TblCopy.DataTransfer
 				return collection;
 			}
 
-			var tableName = typeof(T).Name;
+			var typeName = typeof(T).Name;
 			var sortedCollection = new List<T>();
 			DependencyCollection dc = null;
 
@@ -1049,9 +1042,9 @@ namespace TblCopy.DataTransfer
 				var dependencyWalker = new DependencyWalker(this.sourceDb.Parent);
 				var urnCollection = new UrnCollection();
 
-				foreach (T varView in collection)
+				foreach (T item in collection)
 				{
-					urnCollection.Add(varView.Urn);
+					urnCollection.Add(item.Urn);
 				}
 
 				var tree = dependencyWalker.DiscoverDependencies(urnCollection, DependencyType.Parents);
@@ -1074,15 +1067,15 @@ namespace TblCopy.DataTransfer
 					var dependencySchema = node.Urn.XPathExpression[2].GetAttributeFromFilter("Schema");
 					var dependencyName = node.Urn.XPathExpression[2].GetAttributeFromFilter("Name");
 
-					if (dependencyType == tableName)
+					if (dependencyType == typeName)
 					{
-						var indx = collection.FindIndex(t => t.Schema == dependencySchema && t.Name == dependencyName);
-						if (indx > -1)
+						var index = collection.FindIndex(t => t.Schema == dependencySchema && t.Name == dependencyName);
+						if (index > -1)
 						{
-							var sp = collection[indx];
+							var item = collection[index];
 
-							collection.RemoveAt(indx);
-							sortedCollection.Add(sp);
+							collection.RemoveAt(index);
+							sortedCollection.Add(item);
 						}
 					}
 				}
