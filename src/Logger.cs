@@ -83,9 +83,9 @@ namespace TblCopy
             WriteLine("");
         }
 
-        public static void WriteLine(string message, params object[] arg0)
+        public static void WriteLine(string message, params object[] args)
         {
-            ConsoleWriteLine(message, arg0);
+            ConsoleWriteLine(message, args);
         }
 
         public static void WriteLines(params string[] messages)
@@ -144,31 +144,31 @@ namespace TblCopy
         /// <summary>
         /// Write message with possible message formatting tokens
         /// </summary>
-        private static void ConsoleWriteLine(string message, params object[] arg0)
+        private static void ConsoleWriteLine(string message, params object[] args)
         {
             // With no arguments the message is written as it is, so braces in SQL text or names do
             // not reach string.Format.
-            if (arg0.Length == 0)
+            if (args.Length == 0)
             {
                 ConsoleLogger.WriteLine(message);
                 return;
             }
 
-            ConsoleLogger.WriteLine(string.Format(message, arg0));
+            ConsoleLogger.WriteLine(string.Format(message, args));
         }
 
         /// <summary>
         /// Write message with possible message formatting tokens
         /// </summary>
-        private static void ConsoleWriteSuccess(string message, params object[] arg0)
+        private static void ConsoleWriteSuccess(string message, params object[] args)
         {
-            if (arg0.Length == 0)
+            if (args.Length == 0)
             {
                 ConsoleLogger.WriteSuccessLine(message);
                 return;
             }
 
-            ConsoleLogger.WriteSuccessLine(string.Format(message, arg0));
+            ConsoleLogger.WriteSuccessLine(string.Format(message, args));
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace TblCopy
                         }
                         break;
                     case "/A":
-                        parameters.AuthorizeDatabase = argument.Substring(2).Trim();;
+                        parameters.AuthorizeDatabase = argument.Substring(2).Trim();
                         break;
 
                     // Incorrect switch

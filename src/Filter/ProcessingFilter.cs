@@ -142,7 +142,7 @@ namespace TblCopy.Filter
 			}
 
 			foreach (var f in filterDetails)
-				Logger.WriteLine((f.Key.PadRight(40) + ": " + f.Value?.ToString()));
+				Logger.WriteLine(f.Key.PadRight(40) + ": " + f.Value?.ToString());
 
 			this.tableFilterDetails = filterDetails;
 		}

@@ -232,8 +232,7 @@ namespace TblCopy.Metadata
                 else
                     str.AppendLine(",");
                 str.Append("\t");
-                var upperDataType = col.DataType;
-                switch (upperDataType)
+                switch (col.DataType)
                 {
                     case "time":
                     case "datetime2":
@@ -572,7 +571,6 @@ namespace TblCopy.Metadata
                     );
                 var scripts = new List<string>();
 
-                int i = 0;
                 foreach (var file in files)
                 {
                     var script = FolderManager.ReadAllText(file, false);
@@ -583,7 +581,6 @@ namespace TblCopy.Metadata
                         else
                             scripts.Add(null);
                     }
-                    i++;
                 }
                 return scripts.ToArray();
             }

@@ -102,14 +102,14 @@ namespace TblCopy.Data.Transfer
                     strMessage.AppendLine("INNER EXCEPTION");
 
                     // Full inner exception details, including stack, are the default. A
-                    // VerboseErrorLogging value that does not parse also sets flag to false, which
-                    // gives the short form.
-                    var flag = true;
+                    // VerboseErrorLogging value that does not parse also sets verboseErrorLogging to
+                    // false, which gives the short form.
+                    var verboseErrorLogging = true;
                     if (ConfigurationManager.AppSettings.AllKeys.Contains("VerboseErrorLogging"))
                     {
-                        bool.TryParse(ConfigurationManager.AppSettings["VerboseErrorLogging"], out flag);
+                        bool.TryParse(ConfigurationManager.AppSettings["VerboseErrorLogging"], out verboseErrorLogging);
                     }
-                    if (flag)
+                    if (verboseErrorLogging)
                     {
                         strMessage.AppendLine(InnerException.ToString());
                     }
