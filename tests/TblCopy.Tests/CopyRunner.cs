@@ -16,9 +16,6 @@ namespace TblCopy.Tests
     /// </summary>
     internal static class CopyRunner
     {
-        /// <summary>Made once with the parameterless constructor, so the ORDER postfix is patched in once.</summary>
-        private static readonly DatabaseCopier patched = new DatabaseCopier();
-
         private static readonly object consoleLock = new object();
 
         private static MethodInfo ProgramStep(string name) => typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static);
@@ -50,8 +47,7 @@ namespace TblCopy.Tests
         {
             Assert.True(param.Validate());
             // Made in the run's folder, as Main makes it, so it reads that folder's SchemaMapping.xml.
-            GC.KeepAlive(patched);
-            var dbCopier = new DatabaseCopier(true);
+            var dbCopier = new DatabaseCopier();
             if (param.LogFile != null)
             {
                 // The console logger has started already in this process: add the file it adds when /L is given.
